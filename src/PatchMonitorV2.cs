@@ -146,7 +146,9 @@ namespace dradaria.agent.module.PatchMonitoringModule
             catch (Exception e)
             {
                 _logger.ErrorFormat("Execute => Failed to retrieve task parameters. {0}", e);
-                return MisconfiguredRespose("102 " + e.Message);
+                // _params is not (or not yet) this request's, so the id is taken from the request.
+                return new DTOResponse(request.TaskID.ToString(CultureInfo.InvariantCulture), Utility.GetCurrentTimeString(),
+                    "102 " + e.Message);
             }
 
             try
