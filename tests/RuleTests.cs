@@ -89,6 +89,7 @@ namespace PatchMonitoringModule.Tests
 
             var text = Value(Run("Patch_Type_List=Security"), "WINDOWS_UPDATE_CLIENT_STATUS_V2");
 
+            // A status that ends in a space goes on with the install window's time or the error's text.
             Assert.Equal(status, status.EndsWith(" ") ? text.Substring(0, Math.Min(status.Length, text.Length)) : text);
         }
     }
