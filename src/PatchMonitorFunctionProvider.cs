@@ -386,10 +386,10 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 _logger.TraceFormat("IsPendingRebootFromPatchConfig => Pending Reboot from Patch Config file :{0}",
                     pendingReboot);
 
-                // The meaning is inverted compared with IsSkipProbeRepoEnabled. A missing node or
-                // file makes pendingReboot null, and null != "0", so it reports a pending reboot.
-                // Only an explicit "0" clears it.
-                return pendingReboot != "0";
+                // The meaning is inverted compared with IsSkipProbeRepoEnabled: any value but "0"
+                // reports a pending reboot. A missing node or file makes pendingReboot null, which,
+                // like a failed read, is taken as false.
+                return pendingReboot != null && pendingReboot != "0";
             }
             catch (Exception ex)
             {

@@ -31,7 +31,7 @@ namespace PatchMonitoringModule.Tests
         }
 
         [Theory]
-        [InlineData(null, "1", "Probe 127.0.0.1")]
+        [InlineData(null, "0", "Probe 127.0.0.1")]
         [InlineData("<PendingReboot>0</PendingReboot><ProbeCacheTimeoutInMins>0</ProbeCacheTimeoutInMins>", "0", "Windows Update")]
         [InlineData("<PendingReboot>1</PendingReboot><ProbeCacheTimeoutInMins>30</ProbeCacheTimeoutInMins>", "1", "Probe 127.0.0.1")]
         public void PatchConfigSetsPendingRebootAndSkippingTheProbe(string profile, string reboot, string microsoftSource)
