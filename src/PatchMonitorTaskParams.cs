@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Linq;
 using dradaria.agent.framework.WindowsUpdate;
 using dradaria.agent.framework;
@@ -52,9 +53,10 @@ namespace dradaria.agent.module.PatchMonitoringModule
 
             if (_params.ContainsKey(ErrorTimeKey))
             { 
-                // Parsed with the current culture. A malformed string throws FormatException,
-                // which propagates out of the constructor.
-                ErrorTime = DateTime.Parse((string) _params[ErrorTimeKey]);
+                // Parsed with the invariant culture, so the server's time reads the same whatever
+                // the machine's culture. A malformed string throws FormatException, which
+                // propagates out of the constructor.
+                ErrorTime = DateTime.Parse((string) _params[ErrorTimeKey], CultureInfo.InvariantCulture);
             }
             else
             {

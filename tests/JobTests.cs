@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using dradaria.agent.framework;
 using dradaria.agent.framework.PatchManagement.Managers;
 using dradaria.agent.framework.PatchManagement.Utilities;
+using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.WindowsUpdate;
 using dradaria.agent.module.PatchMonitoringModule;
@@ -161,9 +163,10 @@ namespace PatchMonitoringModule.Tests
         }
 
         [Theory]
-        [InlineData(null, true)]
-        [InlineData(10, false)]
-        public void LiveScanErrorGetsAMinimalResponseOnlyOutsideTheSuppressionWindow(int? errorMinutesAgo, bool minimal)
+        [InlineData(null, true, null)]
+        [InlineData(10, false, null)]
+        [InlineData(10, false, "th-TH")]
+        public void LiveScanErrorGetsAMinimalResponseOnlyOutsideTheSuppressionWindow(int? errorMinutesAgo, bool minimal, string culture)
         {
             // A disabled service outside patch management is not restarted, so the second attempt follows at once.
             ServiceUtil.Services["wuauserv"].Disabled = true;
@@ -171,10 +174,21 @@ namespace PatchMonitoringModule.Tests
             var parameters = new[] { "Patch_Type_List=Security" };
             if (errorMinutesAgo.HasValue)
             {
-                parameters = parameters.Concat(new[] { "ErrorStartTime=" + DateTime.Now.AddMinutes(-errorMinutesAgo.Value).ToString("yyyy-MM-dd HH:mm:ss") }).ToArray();
+                parameters = parameters.Concat(new[] { "ErrorStartTime=" + DateTime.Now.AddMinutes(-errorMinutesAgo.Value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) }).ToArray();
             }
 
-            var response = Run(parameters);
+            // The server's time reads the same on a machine of another culture and calendar.
+            var machineCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = culture == null ? machineCulture : new CultureInfo(culture);
+            DTOResponse response;
+            try
+            {
+                response = Run(parameters);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = machineCulture;
+            }
 
             Assert.Null(response.Error);
             Assert.Equal(minimal, response.Data.Any());
