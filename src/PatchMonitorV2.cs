@@ -1057,9 +1057,9 @@ namespace dradaria.agent.module.PatchMonitoringModule
                     updateInfo.Approval.CurrentState.Equals(Metric.State.Approved) &&
                     (updateInfo.Approval.Approval == InstallApprovalStatus || updateInfo.Approval.Approval == UninstallApprovalStatus))
                 {
-                    // The pending days are counted from the approval's own DateTime, not from the
-                    // overridden approval time used in the comparison above.
-                    updateInfo.DaysPendingInstallationThresholdData = (int)(timestamp - updateInfo.Approval.DateTime).Days;
+                    // The pending days are counted from the same local approval time as the
+                    // comparison above, as the other day counts are.
+                    updateInfo.DaysPendingInstallationThresholdData = (int)(timestamp - approvalLocalDateTime).Days;
                 }
             }
         }
