@@ -997,13 +997,13 @@ namespace dradaria.agent.module.PatchMonitoringModule
                     // This uses whole days from approval to now. For example, approval 3 days and
                     // 20 hours ago gives 3. It is set only when no installation window exists for
                     // an approved install or uninstall.
-                    updateInfo.DaysBeforeMissingThresholdData = (int)(timestamp - approvalLocalDateTime).Days;
+                    updateInfo.DaysBeforeMissingThresholdData = (timestamp - approvalLocalDateTime).Days;
                 }
             }
             else
             {
                 // Without patch management, the age is counted from the release date instead.
-                updateInfo.DaysBeforeMissingThresholdData = (int)(timestamp - updateInfo.UpdateInfo.ReleaseDate).Days;
+                updateInfo.DaysBeforeMissingThresholdData = (timestamp - updateInfo.UpdateInfo.ReleaseDate).Days;
             }
         }
 
@@ -1026,7 +1026,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 {
                     if (!updateInfo.UpdateInfo.IsSuperseded && IsReportedToNcentral(updateInfo.UpdateInfo))
                     {
-                        updateInfo.DaysNotBeenActionedThresholdData = (int)(timestamp - updateInfo.UpdateInfo.ReleaseDate).Days;
+                        updateInfo.DaysNotBeenActionedThresholdData = (timestamp - updateInfo.UpdateInfo.ReleaseDate).Days;
                     }
                 }
             }
@@ -1059,7 +1059,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 {
                     // The pending days are counted from the same local approval time as the
                     // comparison above, as the other day counts are.
-                    updateInfo.DaysPendingInstallationThresholdData = (int)(timestamp - approvalLocalDateTime).Days;
+                    updateInfo.DaysPendingInstallationThresholdData = (timestamp - approvalLocalDateTime).Days;
                 }
             }
         }
