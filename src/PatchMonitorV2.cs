@@ -184,7 +184,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                    (!_functionProvider.IsPatchManagementEnabled()))
                 {
                     _logger.Error("GetPatchDataFirstAttempt => Wua service isn't running");
-                    return MisconfiguredRespose(string.Format("201 Automatic Update service is not running."));
+                    return MisconfiguredRespose("201 Automatic Update service is not running.");
                 }
 
                 _logger.TraceFormat("GetPatchDataFirstAttempt => Restarting {0}...", WuaService);
@@ -195,7 +195,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 }
                 else
                 {
-                    return MisconfiguredRespose(string.Format("201 Automatic Update service is not running."));
+                    return MisconfiguredRespose("201 Automatic Update service is not running.");
                 }
             }
 
