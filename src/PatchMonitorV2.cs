@@ -769,8 +769,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                     {
                         if (highPriorityResult < days)
                         {
-                            var log = $"FillNotActionedThresholdData => highPriorityResult [{highPriorityResult}/{days}]: {updateInfo.Title}, {updateInfo.UpdateId}, {updateInfo.ReleaseDateUtcString}";
-                            _logger.Debug(log);
+                            _logger.Debug($"FillNotActionedThresholdData => highPriorityResult [{highPriorityResult}/{days}]: {updateInfo.Title}, {updateInfo.UpdateId}, {updateInfo.ReleaseDateUtcString}");
                             highPriorityResult = days;
                         }
                     }
@@ -778,8 +777,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                     {
                         if (mediumPriorityResult < days)
                         {
-                            var log = $"FillNotActionedThresholdData => mediumPriorityResult [{mediumPriorityResult}/{days}]: {updateInfo.Title}, {updateInfo.UpdateId}, {updateInfo.ReleaseDateUtcString}";
-                            _logger.Debug(log);
+                            _logger.Debug($"FillNotActionedThresholdData => mediumPriorityResult [{mediumPriorityResult}/{days}]: {updateInfo.Title}, {updateInfo.UpdateId}, {updateInfo.ReleaseDateUtcString}");
                             mediumPriorityResult = days;
                         }
                     }
@@ -787,8 +785,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                     {
                         if (lowPriorityResult < days)
                         {
-                            var log = $"FillNotActionedThresholdData => lowPriorityResult [{lowPriorityResult}/{days}]: {updateInfo.Title}, {updateInfo.UpdateId}, {updateInfo.ReleaseDateUtcString}";
-                            _logger.Debug(log);
+                            _logger.Debug($"FillNotActionedThresholdData => lowPriorityResult [{lowPriorityResult}/{days}]: {updateInfo.Title}, {updateInfo.UpdateId}, {updateInfo.ReleaseDateUtcString}");
                             lowPriorityResult = days;
                         }
                     }
